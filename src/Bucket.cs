@@ -78,6 +78,51 @@ internal interface IBucket<T> : IEnumerable<T> {
   void ClearAndTrim();
 }
 
+/// <summary>
+/// Counts and enumerates the items held under a <see cref="TrieBucket{T}"/>.
+/// </summary>
+internal static class Bucket {
+  /// <summary>
+  /// Sums the counts of the trie's non-null slots; a child trie comes back here.
+  /// </summary>
+  public static long GetItemCount<T>(TrieBucket<T> trie) {
+    long count = 0;
+    for (int i = 0; i < 16; i++)
+      count += Volatile.Read(in trie._buckets[i])?.GetCount() ?? 0;
+    return count;
+  }
+
+  /// <summary>
+  /// Yields every item of every leaf under the bucket, slots 0 to 15, depth first. A leaf's items
+  /// are copied under its lock, so a writer on another thread can't change them mid-way.
+  /// </summary>
+  public static IEnumerator<T> GetBucketEnumerator<T>(IBucket<T> bucket) {
+    if (bucket is LeafBucket<T> leafBucket) {
+      List<T> items;
+      lock (leafBucket) {
+        items = new List<T>(leafBucket.GetCountFast());
+        foreach (T item in leafBucket)
+          items.Add(item);
+      }
+
+      foreach (T item in items)
+        yield return item;
+      yield break;
+    }
+
+    TrieBucket<T> trie = (TrieBucket<T>)bucket;
+    for (int i = 0; i < 16; i++) {
+      IBucket<T>? child = Volatile.Read(in trie._buckets[i]);
+      if (child == null)
+        continue;
+
+      using IEnumerator<T> enumerator = GetBucketEnumerator(child);
+      while (enumerator.MoveNext())
+        yield return enumerator.Current;
+    }
+  }
+}
+
 internal delegate void BucketFindAction<T>(
     BucketFindResult result,
     ref T entry);

@@ -88,7 +88,7 @@ internal sealed class TrieBucket<T> : IBucket<T> {
         }
       }
 
-      var result = leafBucket.Find(item, hash, comparer, flags, out value);
+      var result = leafBucket.Find(item, hash, comparer, flags, action, ref state, out value);
       Monitor.Exit(leafBucket);
       return result;
     }
