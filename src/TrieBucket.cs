@@ -47,8 +47,7 @@ internal sealed class TrieBucket<T> : IBucket<T> {
     // slot is empty.
     IBucket<T>? bucket = bucketRef; //LOAD
     if (bucket == null) {
-      IBucket<T>? bucketVolRead = Volatile.Read(in bucketRef); //LOAD
-      bucket = bucketVolRead;
+      bucket = Volatile.Read(in bucketRef); //LOAD
     }
 
     if (bucket == null) {
@@ -121,9 +120,8 @@ internal sealed class TrieBucket<T> : IBucket<T> {
   /// </summary>
   public long Clear() {
     long count = 0;
-    ref Buckets buckets = ref _buckets;
     for (int i = 0; i < 16; i++) {
-      ref IBucket<T> bucketRef = ref buckets[i];
+      ref IBucket<T> bucketRef = ref _buckets[i];
       while (true) {
         IBucket<T>? bucket = bucketRef; //LOAD
         if (bucket == null)
@@ -195,9 +193,7 @@ internal sealed class TrieBucket<T> : IBucket<T> {
     LeafBucket<T> leafBucket = new LeafBucket<T>();
     // Install only if the slot is still null; losing the race discards this leaf and returns the
     // winner's bucket.
-    IBucket<T>? exchangedBucketRef = Interlocked.CompareExchange(ref bucketRef, leafBucket, null);
-    IBucket<T> bucket = exchangedBucketRef == null ? leafBucket : exchangedBucketRef;
-    return bucket;
+    return Interlocked.CompareExchange(ref bucketRef, leafBucket, null) ?? leafBucket;
   }
 
   internal static IBucket<T> SplitIntoTrie<TState>(
