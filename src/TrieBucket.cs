@@ -57,7 +57,7 @@ internal sealed class TrieBucket<T> : IBucket<T> {
       }
 
       // May return a leaf another thread installed first; the caller then uses that one.
-      bucket = CreateLeafBucket<TState>(ref bucketRef);
+      bucket = CreateLeafBucket(ref bucketRef);
     }
 
     if (bucket is LeafBucket<T> leafBucket) {
@@ -189,7 +189,7 @@ internal sealed class TrieBucket<T> : IBucket<T> {
     return Find(item, hash, comparer, flags, action, ref state, out value);
   }
 
-  internal static IBucket<T> CreateLeafBucket<TState>(ref IBucket<T> bucketRef) {
+  internal static IBucket<T> CreateLeafBucket(ref IBucket<T> bucketRef) {
     LeafBucket<T> leafBucket = new LeafBucket<T>();
     // Install only if the slot is still null; losing the race discards this leaf and returns the
     // winner's bucket.
