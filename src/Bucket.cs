@@ -46,7 +46,7 @@ internal enum BucketFindOptions : int {
   Create = 0b1,
 
   /// <summary>
-  /// Any of these bits makes Find re-check the slot under the leaf's lock.
+  /// Replaces the stored item that compares equal; the old item comes back as the value.
   /// </summary>
   Replace = 0b10,
 
